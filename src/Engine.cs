@@ -55,7 +55,7 @@ namespace Pi.Research.CalTool.Regrading
         Assembly engineAssembly = Assembly.GetExecutingAssembly();
 
         // Create a new AppDomain with the sandbox permission set
-        m_domain = AppDomain.CreateDomain("RegradeEngineDomain", null, setupInfo, permissions, engineAssembly.Evidence.GetHostEvidence<StrongName>());
+        m_domain = AppDomain.CreateDomain("RegradeEngineDomain", null, setupInfo, permissions, new StrongName(new StrongNamePublicKeyBlob(engineAssembly.GetName().GetPublicKey()), engineAssembly.GetName().Name, engineAssembly.GetName().Version));
 
         try
         {
@@ -212,12 +212,13 @@ namespace Pi.Research.CalTool.Regrading
           }
 
           // The method must take exactly paramCount inputs, then the ref result array, then the
-          // ref/out message string; values written back through arguments are not copied into the
-          // caller's ref parameter here.
+          // ref/out message string; the result array written back through arguments is copied into
+          // the caller's ref parameter after the call.
           arguments[paramCount] = values;
 
           // Execute the user submitted code
           method.Invoke(null, arguments);
+          values = (Array)arguments[paramCount];
         }
 
         // Slot paramCount + 1 starts as String.Empty, so this never sees null unless the invoked
